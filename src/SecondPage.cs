@@ -937,7 +937,7 @@ public partial class SecondPage : ContentPage
             }
             else
             {
-                _board = engine.BoardHistory[historyIndex].Board;
+                _board = BoardFromCells();
             }
 
             // When play starts from a PV, the ply count is the history index plus the PV steps

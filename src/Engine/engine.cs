@@ -268,8 +268,6 @@ namespace OthelloDataAnalyzer.Engine
             // HitItems is also touched by other calls, so every access locks on the list.
             lock (HitItems) HitItems.Add(item); // スレッド安全のためロック
 
-            Cells = cells;
-            Cells2 = cells2;
             view.Invalidate();
 
             // 表示を一定時間維持
@@ -297,6 +295,12 @@ namespace OthelloDataAnalyzer.Engine
         {
             canvas.SaveState();
             canvas.ClipRectangle(dirtyRect);
+
+            // While a touch is shown, its board is drawn in place of Cells and Cells2.
+            HitItem? hit;
+            lock (HitItems) hit = HitItems.LastOrDefault();
+            var cells = hit?.Cells ?? Cells;
+            var cells2 = hit?.Cells2 ?? Cells2;
 
             int L = SharedValues.ControlL;
             // A non-positive size draws nothing, but the saved state is still restored.
@@ -381,18 +385,18 @@ namespace OthelloDataAnalyzer.Engine
                 for (int x = 0; x < 8; x++)
                 {
                     var center = centers[x, y];
-                    if (Cells[x, y] == 1)
+                    if (cells[x, y] == 1)
                     {
                         canvas.FillColor = Colors.Black;
                         canvas.FillCircle(center, r);
                     }
-                    else if (Cells[x, y] == 2)
+                    else if (cells[x, y] == 2)
                     {
                         canvas.FillColor = Colors.White;
                         canvas.FillCircle(center, r);
                     }
                     // 999 is the sentinel for squares with no score.
-                    if (ShowCells2 && Cells2[x, y] != 999)
+                    if (ShowCells2 && cells2[x, y] != 999)
                     {
                         canvas.FontSize = mag * 0.45f;
                         canvas.FontColor = Colors.White;
@@ -402,7 +406,7 @@ namespace OthelloDataAnalyzer.Engine
                             canvas.FontColor = Colors.Red;
                         }
                         canvas.DrawString(
-                        Cells2[x, y].ToString(),
+                        cells2[x, y].ToString(),
                         center.X - mag * 0.4f,
                         center.Y - mag * 0.3f,
                         mag * 0.8f,
