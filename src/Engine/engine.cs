@@ -829,8 +829,8 @@ namespace OthelloDataAnalyzer.Engine
     public static class MoveGenerator
     {
         /// <summary>
-        /// Bit 0 is a1; a left shift by 1 moves east, so the A-file mask stops wrap from h into a
-        /// of the next row.
+        /// Bit 0 is a1; a left shift by 1 moves east, so after each eastward shift the A-file mask
+        /// drops what wrapped from h into a of the next row (the H-file mask likewise westward).
         /// </summary>
         public static ulong GenerateLegalMoves(ulong me, ulong opp)
         {
@@ -844,16 +844,16 @@ namespace OthelloDataAnalyzer.Engine
             ulong temp;
 
             // East (→)
-            temp = opp & ((me & NOT_A_FILE) << 1);
+            temp = opp & ((me << 1) & NOT_A_FILE);
             // Five extra steps cover runs of up to six opponent discs, the longest that fits
             // between two squares.
-            for (int i = 0; i < 5; i++) temp |= opp & ((temp & NOT_A_FILE) << 1);
-            legal |= empty & ((temp & NOT_A_FILE) << 1);
+            for (int i = 0; i < 5; i++) temp |= opp & ((temp << 1) & NOT_A_FILE);
+            legal |= empty & ((temp << 1) & NOT_A_FILE);
 
             // West (←)
-            temp = opp & ((me & NOT_H_FILE) >> 1);
-            for (int i = 0; i < 5; i++) temp |= opp & ((temp & NOT_H_FILE) >> 1);
-            legal |= empty & ((temp & NOT_H_FILE) >> 1);
+            temp = opp & ((me >> 1) & NOT_H_FILE);
+            for (int i = 0; i < 5; i++) temp |= opp & ((temp >> 1) & NOT_H_FILE);
+            legal |= empty & ((temp >> 1) & NOT_H_FILE);
 
             // North (↑)
             temp = opp & (me << 8);
@@ -866,24 +866,24 @@ namespace OthelloDataAnalyzer.Engine
             legal |= empty & (temp >> 8);
 
             // NE (↗)
-            temp = opp & ((me & NOT_A_FILE) << 9);
-            for (int i = 0; i < 5; i++) temp |= opp & ((temp & NOT_A_FILE) << 9);
-            legal |= empty & ((temp & NOT_A_FILE) << 9);
+            temp = opp & ((me << 9) & NOT_A_FILE);
+            for (int i = 0; i < 5; i++) temp |= opp & ((temp << 9) & NOT_A_FILE);
+            legal |= empty & ((temp << 9) & NOT_A_FILE);
 
             // NW (↖)
-            temp = opp & ((me & NOT_H_FILE) << 7);
-            for (int i = 0; i < 5; i++) temp |= opp & ((temp & NOT_H_FILE) << 7);
-            legal |= empty & ((temp & NOT_H_FILE) << 7);
+            temp = opp & ((me << 7) & NOT_H_FILE);
+            for (int i = 0; i < 5; i++) temp |= opp & ((temp << 7) & NOT_H_FILE);
+            legal |= empty & ((temp << 7) & NOT_H_FILE);
 
             // SE (↘)
-            temp = opp & ((me & NOT_A_FILE) >> 7);
-            for (int i = 0; i < 5; i++) temp |= opp & ((temp & NOT_A_FILE) >> 7);
-            legal |= empty & ((temp & NOT_A_FILE) >> 7);
+            temp = opp & ((me >> 7) & NOT_A_FILE);
+            for (int i = 0; i < 5; i++) temp |= opp & ((temp >> 7) & NOT_A_FILE);
+            legal |= empty & ((temp >> 7) & NOT_A_FILE);
 
             // SW (↙)
-            temp = opp & ((me & NOT_H_FILE) >> 9);
-            for (int i = 0; i < 5; i++) temp |= opp & ((temp & NOT_H_FILE) >> 9);
-            legal |= empty & ((temp & NOT_H_FILE) >> 9);
+            temp = opp & ((me >> 9) & NOT_H_FILE);
+            for (int i = 0; i < 5; i++) temp |= opp & ((temp >> 9) & NOT_H_FILE);
+            legal |= empty & ((temp >> 9) & NOT_H_FILE);
 
             return legal;
         }
