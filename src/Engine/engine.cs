@@ -602,8 +602,8 @@ namespace OthelloDataAnalyzer.Engine
 
             ProcessStartInfo psi = new()
             {
-                FileName = "C:\\edax-4.6-MS-windows-x86\\wEdax-x86-64-v3.exe",
-                WorkingDirectory = "C:\\edax-4.6-MS-windows-x86",
+                FileName = SharedValues.EdaxPath,
+                WorkingDirectory = Path.GetDirectoryName(SharedValues.EdaxPath),
                 UseShellExecute = false,
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
