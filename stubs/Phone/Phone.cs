@@ -95,9 +95,9 @@ public sealed class Phone : SynchronizationContext, IPhone, IDispatcherProvider,
                 else nextPick = (true, path);
                 break;
             case "answer":
-                var dialog = dialogs.FirstOrDefault();
+                var dialog = dialogs.LastOrDefault(); // the newest is on top
                 if (dialog.Options == null || !dialog.Options.Contains(rest)) output.WriteLine($"no dialog answers {rest}");
-                else { dialogs.RemoveAt(0); OnMainThread(() => dialog.Answer(rest)); }
+                else { dialogs.RemoveAt(dialogs.Count - 1); OnMainThread(() => dialog.Answer(rest)); }
                 break;
             default: output.WriteLine($"unknown command: {line}"); break;
         }
@@ -159,7 +159,9 @@ public sealed class Phone : SynchronizationContext, IPhone, IDispatcherProvider,
         }
         foreach (var graph in shownPage.GetVisualTreeDescendants().OfType<GraphicsView>())
             if (graph.Width != graph.WidthRequest || graph.Height != graph.HeightRequest)
+#pragma warning disable CS0618 // Layout sets the bounds as the platform would; Arrange needs a measuring handler
                 graph.Layout(new Rect(0, 0, graph.WidthRequest, graph.HeightRequest));
+#pragma warning restore CS0618
     }
 
     // The main thread's queue, for awaits, MainThread and MAUI's dispatcher.
@@ -248,7 +250,7 @@ public sealed class Phone : SynchronizationContext, IPhone, IDispatcherProvider,
         return new FileResult(copy);
     }
 
-    Task<IEnumerable<FileResult?>> IFilePicker.PickMultipleAsync(PickOptions? options) => throw new NotSupportedException();
+    Task<IEnumerable<FileResult>?> IFilePicker.PickMultipleAsync(PickOptions? options) => throw new NotSupportedException();
     bool IDeviceDisplay.KeepScreenOn { get; set; }
     DisplayInfo IDeviceDisplay.MainDisplayInfo => new(1080, 2400, 2.625, DisplayOrientation.Portrait, DisplayRotation.Rotation0);
     event EventHandler<DisplayInfoChangedEventArgs>? IDeviceDisplay.MainDisplayInfoChanged { add { } remove { } }
