@@ -52,7 +52,7 @@ namespace Android.App
     {
         string CacheDir { get; }
         void StartActivityForResult(Activity activity, Intent intent, int requestCode);
-        void OpenWindow(Activity activity, Microsoft.Maui.Controls.Window window, Microsoft.Maui.IMauiContext context);
+        void OpenWindow(Microsoft.Maui.Controls.Window window);
     }
 
     public static class Host

@@ -33,7 +33,7 @@ namespace Microsoft.Maui
             base.OnCreate(savedInstanceState);
             var context = new MauiContext(IPlatformApplication.Current!.Services);
             var window = (Controls.Window)IPlatformApplication.Current.Application.CreateWindow(new ActivationState(context));
-            Host.Phone!.OpenWindow(this, window, context);
+            Host.Phone!.OpenWindow(window);
         }
     }
 }

@@ -25,7 +25,7 @@ public sealed class Phone : SynchronizationContext, IPhone, IDispatcherProvider,
     readonly List<(string Text, string[] Options, Action<string> Answer)> dialogs = new();
     readonly TextWriter output;
     readonly string folder;
-    IServiceProvider platformServices = null!;
+    MauiContext platform = null!;         // serves the phone's dialogs to MAUI
     Thread mainThread = null!;
     int running;                         // async void methods under way
     TaskCompletionSource<string?>? picker; // the picker on screen, answered by the next pick
@@ -41,7 +41,6 @@ public sealed class Phone : SynchronizationContext, IPhone, IDispatcherProvider,
     }
 
     public Window Window { get; private set; } = null!;
-    public MainActivity Activity { get; private set; } = null!;
     public Page Page => ((NavigationPage)Window.Page!).CurrentPage;
     public string AppDataDirectory => Path.Combine(folder, "files");
     public string CacheDirectory => Path.Combine(folder, "cache");
@@ -56,15 +55,14 @@ public sealed class Phone : SynchronizationContext, IPhone, IDispatcherProvider,
         foreach (var (type, setter) in new[] { (typeof(FileSystem), "SetCurrent"), (typeof(FilePicker), "SetDefault"),
             (typeof(DeviceDisplay), "SetCurrent"), (typeof(Share), "SetDefault"), (typeof(Launcher), "SetDefault") })
             type.GetMethod(setter, BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)!.Invoke(null, [this]);
-        platformServices = new ServiceCollection()
+        platform = new MauiContext(new ServiceCollection()
             .AddKeyedSingleton<Func<Page, AlertArguments, Task<bool>>>("Microsoft.Maui.Controls.DisplayAlert", Alert)
             .AddKeyedSingleton<Func<Page, ActionSheetArguments, Task<string>>>("Microsoft.Maui.Controls.DisplayActionSheet", ActionSheet)
-            .BuildServiceProvider();
+            .BuildServiceProvider());
         OnMainThread(() =>
         {
             new MainApplication(0, JniHandleOwnership.DoNotTransfer).OnCreate();
-            Activity = new MainActivity();
-            Activity.PerformCreate(null);
+            new MainActivity().PerformCreate(null);
         });
     }
 
@@ -154,7 +152,7 @@ public sealed class Phone : SynchronizationContext, IPhone, IDispatcherProvider,
         if (navigation.CurrentPage != shownPage)
         {
             shownPage = navigation.CurrentPage;
-            shownPage.Handler ??= new Handler(new MauiContext(platformServices));
+            shownPage.Handler ??= new Handler(platform);
             output.WriteLine($"page: {shownPage.GetType().Name}");
         }
         foreach (var graph in shownPage.GetVisualTreeDescendants().OfType<GraphicsView>())
@@ -181,11 +179,11 @@ public sealed class Phone : SynchronizationContext, IPhone, IDispatcherProvider,
     IDispatcherTimer IDispatcher.CreateTimer() => throw new NotSupportedException("no timers on this phone");
 
     // Android: the launcher activity's window, and the activities that it starts for a result.
-    void IPhone.OpenWindow(Activity activity, Window window, IMauiContext context)
+    void IPhone.OpenWindow(Window window)
     {
         Window = window;
-        window.Handler = new Handler(new MauiContext(platformServices));
-        window.Page!.Handler = new Handler(new MauiContext(platformServices));
+        window.Handler = new Handler(platform);
+        window.Page!.Handler = new Handler(platform);
         ((IWindow)window).Created();
         ((IWindow)window).Activated();
     }
