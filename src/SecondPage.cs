@@ -509,6 +509,7 @@ public partial class SecondPage : ContentPage
             // 実戦棋譜中 → 実戦終了
             real = false;
             realBoards.Clear();
+            realKifuMoves.Clear();
             realIndex = 0;
 
             btnRightClicked.IsEnabled = true;
@@ -519,6 +520,7 @@ public partial class SecondPage : ContentPage
             {
                 // PV中にreturnした場合 → PVに戻る
                 pv_show = true;
+                realFromPv = false;
                 pvIndex = savedPvIndex;
                 ShowPvBoard();
 
@@ -749,6 +751,11 @@ public partial class SecondPage : ContentPage
     {
         pv_show = true;
         real = false;
+        // A PV started during own play drops that play, so a save holds only the PV line.
+        realBoards.Clear();
+        realKifuMoves.Clear();
+        realFromPv = false;
+        btnRightClicked.IsEnabled = true;
         btnNormalBackClicked.IsEnabled = true;
 
         // The history position the PV starts from is remembered, so return and stepping past the

@@ -118,6 +118,23 @@ public class GamePageTests
     }
 
     [Fact]
+    public void SaveAfterLeftOwnPlayHoldsOnlyTheLineOnScreen()
+    {
+        using var phone = new PhoneSession();
+        phone.OpenGame();
+        var returnedToHistory = Saved(phone, phone.Do("tap >", Touch("f4"), "tap return", "tap d6", "tap >", "tap >", "tap Save", "answer はい"));
+        Assert.Equal("f5d6c3", returnedToHistory.Kifu);
+        Assert.Equal([0, 1, 2, 3], returnedToHistory.Positions.Select(p => p.MoveCount));
+        var pvDuringPlay = Saved(phone, phone.Do("tap return", Touch("f4"), "tap f6", "tap >", "tap >", "tap Save", "answer はい"));
+        Assert.Equal("f5f6d3", pvDuringPlay.Kifu);
+        Assert.Equal([0, 1, 2, 3], pvDuringPlay.Positions.Select(p => p.MoveCount));
+        var returnedToPv = Saved(phone, phone.Do("tap return", "tap d6", "tap >", Touch("c5"), "tap return", "tap >", "tap Save", "answer はい"));
+        Assert.Equal("f5d6c3", returnedToPv.Kifu);
+        Assert.Equal([0, 1, 2, 3], returnedToPv.Positions.Select(p => p.MoveCount));
+        Assert.Equal(1, returnedToPv.Positions[3].Board[2 * 8 + 2]);
+    }
+
+    [Fact]
     public void MenuGoesBackAndDeleteOpensTheFilesApp()
     {
         using var phone = new PhoneSession();
