@@ -49,4 +49,18 @@ public class AnalyzeTests
         Assert.True(analysed > 0);
         Assert.Equal(999, result.Cells2[0, 0, 0]);
     }
+
+    [Fact]
+    public async Task ASideWithNoMovePassesAndTheOtherPlaysOn()
+    {
+        SharedValues.EdaxPath = Path.Combine(AppContext.BaseDirectory, "Edax");
+        // After white's h6 black has no move, so white plays c5 and black d6.
+        var result = await LegalMoveHelper.GetAnalyzeEdaxAsync("f5f6c4g5h5h4g7h6c5d6");
+
+        Assert.Equal(10, result.MoveCount);
+        Assert.NotEqual(999, result.Cells2[2, 4, 8]);
+        Assert.Equal(2, result.Cells[2, 4, 9]);
+        Assert.Equal(2, result.Cells[3, 4, 9]);
+        Assert.Equal(1, result.Cells[3, 5, 10]);
+    }
 }

@@ -511,6 +511,9 @@ namespace OthelloDataAnalyzer.Engine
                     ApplyMove(boardLocalCells, actualX, actualY, turn);
                     history.Add(actual);
                     turn = (turn == 1) ? 2 : 1;
+                    // A side with no legal move passes, so the side that just moved plays again.
+                    if (MoveGenerator.GenerateLegalMoves(BitBoardUtils.CellsToBitboard(boardLocalCells, turn), BitBoardUtils.CellsToBitboard(boardLocalCells, 3 - turn)) == 0)
+                        turn = (turn == 1) ? 2 : 1;
                     moves++;
 
                     // Arrays hold 60 plies, so analysis stops before writing index 60.
