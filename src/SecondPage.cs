@@ -156,7 +156,17 @@ public partial class SecondPage : ContentPage
     {
         if (!isLoaded)
         {
-            await ReadJson(jsonFilePath);
+            try
+            {
+                await ReadJson(jsonFilePath);
+            }
+            catch (Exception ex)
+            {
+                // A file that cannot be read or is not a game is reported, and the page goes back
+                // to the menu.
+                await DisplayAlert("Error", ex.Message, "OK");
+                await Navigation.PopAsync();
+            }
         }
         else
         {
@@ -259,6 +269,7 @@ public partial class SecondPage : ContentPage
         // ★ここで engine.BoardHistory からグラフと石を表示できるように初期化
         engine = new Engine.OthelloEngine();  // ← これで BoardHistory,Core.Board が復活
 
+        bool blackToMove = true;
         foreach (var p in loadedGame.Positions)
         {
             // Core.Board に戻す処理
@@ -274,8 +285,11 @@ public partial class SecondPage : ContentPage
                         white |= Engine.BitBoardUtils.XYToBit(x, y);
                 }
             }
-            // 手番は常に黒番として登録する
-            var b = new Engine.Board(black, white, true);
+            // 手番は交互。打てる手がなければパスして相手番として登録する
+            var b = new Engine.Board(black, white, blackToMove);
+            if (!Engine.MoveGenerator.HasAnyLegalMove(b))
+                b = new Engine.Board(black, white, !blackToMove);
+            blackToMove = !b.BlackToMove;
 
             // 評価値配列
             short[,] eval = new short[8, 8];
@@ -646,7 +660,7 @@ public partial class SecondPage : ContentPage
         //   [0..putNo手分] + [任意でPVをpvIndex手分] + [実戦で打った手順]
         string baseKifu = loadedGame!.Kifu.Substring(0, putNo * 2);
         string pvKifu = string.Concat(currentPvMoves.Take(pvIdx));
-        string realKifu = string.Concat(realKifuMoves);
+        string realKifu = string.Concat(realKifuMoves.Take(realIndex));
         save.Kifu = baseKifu + pvKifu + realKifu;
 
         save.Positions = new List<Engine.Data.PositionState>();
@@ -681,7 +695,7 @@ public partial class SecondPage : ContentPage
             int baseCount = putNo + pvIdx;
             // realBoards[0] is the branch point and is already saved, either as a history or a PV
             // position, so it is skipped.
-            for (int i = 1; i < realBoards.Count; i++)
+            for (int i = 1; i <= realIndex; i++)
             {
                 Engine.Board b = realBoards[i];
                 var pos = new Engine.Data.PositionState
@@ -772,6 +786,8 @@ public partial class SecondPage : ContentPage
         {
             pv_show = false;
             btnNormalBackClicked.IsEnabled = false;
+            // The history position is shown again, so no PV or own-play board stays on screen.
+            ShowHistory(historyIndex);
             return;
         }
 
@@ -796,7 +812,7 @@ public partial class SecondPage : ContentPage
         pvBoards.Add(CloneBoard(board));
 
         // 現在局面の手番に応じて開始側を決める
-        int current = (historyIndex % 2 == 0) ? 1 : 2;
+        int current = item.Board.BlackToMove ? 1 : 2;
 
         foreach (var mv in pvMoves)
         {
@@ -899,7 +915,7 @@ public partial class SecondPage : ContentPage
     }
     public void numberShow(int put_number)
     {
-        PutNumber.Text = putNumber.ToString();
+        PutNumber.Text = put_number.ToString();
     }
     public void endExe()
     {
@@ -940,7 +956,9 @@ public partial class SecondPage : ContentPage
             if (pv_show)
             {
                 // PV再生中に石を置いた場合：そのPV局面を基点として新規実戦を開始
-                _board = BoardFromIntArray(pvBoards[pvIndex], historyIndex + pvIndex);
+                // The PV alternates from the side to move at its history position, so a PV from
+                // a white-to-move position counts one ply more.
+                _board = BoardFromIntArray(pvBoards[pvIndex], pvIndex + (engine.BoardHistory[historyIndex].Board.BlackToMove ? 0 : 1));
             }
             else
             {
@@ -1024,6 +1042,9 @@ public partial class SecondPage : ContentPage
         }
 
         _board = Engine.MoveApplier.ApplyMove(_board, bit);
+        // ★ パス処理：相手に打てる手がなければ同じ側が続けて打つ
+        if (!Engine.MoveGenerator.HasAnyLegalMove(_board))
+            _board = new Engine.Board(_board.Black, _board.White, !_board.BlackToMove);
         // Moves are stored as a file letter plus a 1-based rank, for example x=2, y=4 gives "c5".
         // This is the same two-character form that Kifu and PV use.
         string kifu = $"{(char)('a' + sqX)}{sqY + 1}";
@@ -1066,7 +1087,8 @@ public partial class SecondPage : ContentPage
             }
         }
 
-        bool blackTurn = (historyIndex % 2 == 0);
+        // The side to move is the one ReadJson registered for the position on screen.
+        bool blackTurn = _board.BlackToMove;
         // 3番目の引数は「黒番ですか？」
         return new Engine.Board(black, white, blackTurn);
     }

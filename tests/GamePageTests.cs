@@ -87,6 +87,28 @@ public class GamePageTests
         Assert.Equal(0, Cell(page, "f4"));
     }
 
+    [Fact]
+    public void AfterAPassTheSideThatCanMovePlays()
+    {
+        using var phone = new PhoneSession();
+        var page = phone.OpenGame("pass.json");
+        // After white's h6 at position 8 black has no move, so white plays c5 and black d6.
+        phone.Do("tap >", "tap >", "tap >", "tap >", "tap >", "tap >", "tap >", "tap >", Touch("c5"));
+        Assert.Equal(2, Cell(page, "c5"));
+        Assert.Equal(2, Cell(page, "d5"));
+        phone.Do("tap return", "tap c5", "tap >");
+        Assert.Equal(2, Cell(page, "c5"));
+        phone.Do(Touch("d6"));
+        Assert.Equal(1, Cell(page, "d6"));
+        phone.Do("tap return", "tap return", "tap <", Touch("h6"), Touch("c5"));
+        Assert.Equal(2, Cell(page, "h6"));
+        Assert.Equal(2, Cell(page, "c5"));
+        // Position 7 has no PV, and its "-" button brings back the position with neither move.
+        phone.Do("tap btnpv1Clicked");
+        Assert.Equal(0, Cell(page, "h6"));
+        Assert.Equal(0, Cell(page, "c5"));
+    }
+
     static Game Saved(PhoneSession phone, string output)
     {
         var path = Regex.Match(output, "share: JSONファイル共有: (.*)").Groups[1].Value.Trim();

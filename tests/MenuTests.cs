@@ -56,6 +56,18 @@ public class MenuTests
     }
 
     [Fact]
+    public void AFileThatIsNotAGameIsReportedAndTheMenuComesBack()
+    {
+        using var phone = new PhoneSession();
+        var file = Path.Combine(phone.Folder, "notes.json");
+        File.WriteAllText(file, "not a game");
+        phone.OpenGame(file);
+        Assert.Contains("dialog: Error: 'not a game' is an invalid JSON literal.", phone.Do("screen"));
+        Assert.Contains("page: MainPage", phone.Do("answer OK"));
+        Assert.IsType<MainPage>(phone.Phone.Page);
+    }
+
+    [Fact]
     public void SavedFileOpensWithoutDelete()
     {
         using var phone = new PhoneSession();

@@ -286,8 +286,10 @@ public sealed class Phone : SynchronizationContext, IPhone, IDispatcherProvider,
         public void UpdateValue(string property) { }
         public void Invoke(string command, object? args)
         {
-            if (args is NavigationRequest request && VirtualView is IStackNavigation navigation)
-                navigation.NavigationFinished(request.NavigationStack);
+            if (args is not NavigationRequest request || VirtualView is not IStackNavigation navigation) return;
+            // As the platform does, each page on the stack gets its platform side before navigation ends.
+            foreach (var page in request.NavigationStack.OfType<Page>()) page.Handler ??= new Handler(context);
+            navigation.NavigationFinished(request.NavigationStack);
         }
         public void DisconnectHandler() => VirtualView = null;
         public Size GetDesiredSize(double widthConstraint, double heightConstraint) => Size.Zero;
