@@ -152,7 +152,6 @@ public sealed class Phone : SynchronizationContext, IPhone, IDispatcherProvider,
         if (navigation.CurrentPage != shownPage)
         {
             shownPage = navigation.CurrentPage;
-            shownPage.Handler ??= new Handler(platform);
             output.WriteLine($"page: {shownPage.GetType().Name}");
         }
         foreach (var graph in shownPage.GetVisualTreeDescendants().OfType<GraphicsView>())
