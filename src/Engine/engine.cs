@@ -311,19 +311,19 @@ namespace OthelloDataAnalyzer.Engine
 			}
 
 
-			// Margin is about L * 8 / 140 rounded: L=600 gives 34, then mag=(600-68)/8≈67 and
-			// startY=600-(34+536)=30.
-			int startX = (int)(((float)L / 140 * 8 * 10 + 5) / 10);
-            int mag = (int)(((L - startX * 2) / 8f * 10 + 5) / 10);
-            int startY = (int)(L - (startX + mag * 8));
+			// The border is about L * 8 / 140 rounded: L=600 gives 34, then mag=(600-68)/8≈67 and
+			// offset=600-(34+536)=30.
+			int border = (int)(((float)L / 140 * 8 * 10 + 5) / 10);
+            int mag = (int)(((L - border * 2) / 8f * 10 + 5) / 10);
+            int offset = L - (border + mag * 8);
 
             int r = (int)(mag * 0.38f);
 
-            // Field is widened by the gap between startY and startX on each side so the grid sits
+            // Field is widened by the gap between offset and border on each side so the grid sits
             // inside the green area.
-            var fieldRect = new RectF(startX, startX, mag*8 + (startY - startX) * 2, mag*8 + (startY - startX) * 2);
+            var fieldRect = new RectF(border, border, mag*8 + (offset - border) * 2, mag*8 + (offset - border) * 2);
             canvas.SetFillPaint(new SolidPaint(Colors.Green), fieldRect);
-            canvas.FillRoundedRectangle(fieldRect, (1));
+            canvas.FillRoundedRectangle(fieldRect, 1);
 
             canvas.StrokeColor = Colors.Black;
             canvas.StrokeSize = 2;
@@ -333,9 +333,9 @@ namespace OthelloDataAnalyzer.Engine
             for (int i = 0; i < 9; i++)
             {
                 // Nine lines per axis bound the eight cells.
-                float pos = startY + i * mag;
-                canvas.DrawLine(pos, startY, pos, startY + mag * 8);
-                canvas.DrawLine(startY, pos, startY + mag * 8, pos);
+                float pos = offset + i * mag;
+                canvas.DrawLine(pos, offset, pos, offset + mag * 8);
+                canvas.DrawLine(offset, pos, offset + mag * 8, pos);
             }
 
             var centers = new PointF[8, 8];
@@ -343,10 +343,8 @@ namespace OthelloDataAnalyzer.Engine
             {
                 for (int x = 0; x < 8; x++)
                 {
-                    int x2 = x;
-                    int y2 = y;
                     // Cell centre is half a cell past its top-left corner.
-                    centers[x, y] = new PointF(startY + mag * x2 + mag / 2f, startY + mag * y2 + mag / 2f);
+                    centers[x, y] = new PointF(offset + mag * x + mag / 2f, offset + mag * y + mag / 2f);
                 }
             }
             var columnLabels = new[] { "a", "b", "c", "d", "e", "f", "g", "h" };
@@ -362,8 +360,8 @@ namespace OthelloDataAnalyzer.Engine
                 //行ラベル
                 canvas.DrawString(
                     rowLabels[i],
-                    startY - fh * 2,              // 左側に表示
-                    startY + i * mag + mag / 2 - fw / 2,
+                    offset - fh * 2,              // 左側に表示
+                    offset + i * mag + mag / 2 - fw / 2,
                     fw, fw,
                     HorizontalAlignment.Right,
                     VerticalAlignment.Center);
@@ -371,8 +369,8 @@ namespace OthelloDataAnalyzer.Engine
                 //列ラベル
                 canvas.DrawString(
                     columnLabels [i],
-                    startY + i * mag + mag / 2 - fw / 2,
-                    startY - fw,
+                    offset + i * mag + mag / 2 - fw / 2,
+                    offset - fw,
                     fw, fw,
                     HorizontalAlignment.Center,
                     VerticalAlignment.Center);
@@ -429,7 +427,7 @@ namespace OthelloDataAnalyzer.Engine
         {
             return await Task.Run(() =>
             {
-                AnalyzeResult Analyze = new AnalyzeResult();
+                AnalyzeResult result = new AnalyzeResult();
 
                 // -------------------------------
                 // 盤面配列インデックス初期化（Cells2 を 999 にする）
@@ -437,7 +435,7 @@ namespace OthelloDataAnalyzer.Engine
                 for (int y = 0; y < 8; y++)
                     for (int x = 0; x < 8; x++)
                         for (int t = 0; t < 60; t++)
-                            Analyze.Cells2[x, y, t] = 999;
+                            result.Cells2[x, y, t] = 999;
 
                 // Standard start position, with cells indexed [x, y]: black on e4 and d5, white on
                 // d4 and e5.
@@ -453,7 +451,7 @@ namespace OthelloDataAnalyzer.Engine
                 // -------------------------------
                 // 初期盤面を Cells[x][y][0] に保存
                 // -------------------------------
-                CopyBoard(boardLocalCells, Analyze.Cells, moves);
+                CopyBoard(boardLocalCells, result.Cells, moves);
 
                 // -------------------------------
                 // Edax 着手履歴作成
@@ -480,15 +478,14 @@ namespace OthelloDataAnalyzer.Engine
                     string actual = edaxMoves[idx];
                     int actualX = actual[0] - 'a';
                     int actualY = actual[1] - '1';
-                    string actualMove = actual.ToLower();
 
                     // The count reported is zero-based, so the first move reports 0.
                     progress?.Report($"{moves} 手目を分析中...");
 
-                    List<MoveEval> rows = EvaluatePosition(history, turn, boardLocalCells, actualMove);
+                    List<MoveEval> rows = EvaluatePosition(history, turn, boardLocalCells, actual);
 
                     // --- 候補手一覧を Candidates に追加 ---
-                    Analyze.Candidates.Add(
+                    result.Candidates.Add(
                         rows.Select(e => new CandidateMove
                         {
                             X = e.X,
@@ -502,7 +499,7 @@ namespace OthelloDataAnalyzer.Engine
                     foreach (var m in rows)
                     {
                         // A later candidate on the same square overwrites an earlier one.
-                        Analyze.Cells2[m.X, m.Y, moves] = m.Score;
+                        result.Cells2[m.X, m.Y, moves] = m.Score;
                     }
 
                     // -------------------------------
@@ -520,12 +517,12 @@ namespace OthelloDataAnalyzer.Engine
                     if (moves >= 60) break;
 
                     // 次の盤面を描画用に保存
-                    CopyBoard(boardLocalCells, Analyze.Cells, moves);
+                    CopyBoard(boardLocalCells, result.Cells, moves);
                 }
                 // Cells holds positions 0..MoveCount-1, or 0..59 when stopped at 60, and
                 // Candidates has one list per analysed move.
-                Analyze.MoveCount = moves;
-                return Analyze;  // ← ここが UI に返す結果
+                result.MoveCount = moves;
+                return result;  // ← ここが UI に返す結果
             });
 
         }
@@ -788,7 +785,7 @@ namespace OthelloDataAnalyzer.Engine
             ulong flips = 0;
 
             // move のビット位置 (0〜63) を取得
-            int pos = System.Numerics.BitOperations.TrailingZeroCount(move);
+            int pos = BitOperations.TrailingZeroCount(move);
             int x = pos % 8;     // 列
             int y = pos / 8;     // 行
 
@@ -911,7 +908,7 @@ namespace OthelloDataAnalyzer.Engine
     public class OthelloEngine
     {
         /// <summary>
-        /// Declared here; the shown code does not read it.
+        /// Not read anywhere.
         /// </summary>
         private const int BOOK_MAX_PLY = 8;
 
