@@ -192,7 +192,7 @@ public partial class SecondPage : ContentPage
 
         _board = engine.BoardHistory[historyIndex].Board;
 
-        // ここで Core.Board を UI `cells[8,8]` にコピー
+        // ここで Engine.Board を UI `cells[8,8]` にコピー
         UpdateCellsFromBoard();
 
         graphicsDrawable.Cells = cells;
@@ -267,12 +267,12 @@ public partial class SecondPage : ContentPage
         MaxNumber.Text = $"Max={endNo - 1}";
 
         // ★ここで engine.BoardHistory からグラフと石を表示できるように初期化
-        engine = new Engine.OthelloEngine();  // ← これで BoardHistory,Core.Board が復活
+        engine = new Engine.OthelloEngine();  // ← これで BoardHistory,Engine.Board が復活
 
         bool blackToMove = true;
         foreach (var p in loadedGame.Positions)
         {
-            // Core.Board に戻す処理
+            // Engine.Board に戻す処理
             ulong black = 0, white = 0;
             for (int y = 0; y < 8; y++)
             {
@@ -465,7 +465,7 @@ public partial class SecondPage : ContentPage
         var item = engine.BoardHistory[index];
         _board = item.Board;
 
-        // Core.Board → cells
+        // Engine.Board → cells
         for (int y = 0; y < 8; y++)
             for (int x = 0; x < 8; x++)
                 cells[x, y] = _board.GetCell(x, y);
@@ -508,13 +508,13 @@ public partial class SecondPage : ContentPage
             return;
 
         // The same filter is used in StartPv, so button N always starts the N-th listed PV.
-        var legalMoves = loadedGame.Positions[historyIndex].Moves
+        var evaluatedMoves = loadedGame.Positions[historyIndex].Moves
             .Where(m => m.Score != 999 && m.PV != null && m.PV.Count > 0)
             .ToList();
 
-        btnpv1Clicked.Text = legalMoves.Count > 0 ? legalMoves[0].PV[0] : "-";
-        btnpv2Clicked.Text = legalMoves.Count > 1 ? legalMoves[1].PV[0] : "-";
-        btnpv3Clicked.Text = legalMoves.Count > 2 ? legalMoves[2].PV[0] : "-";
+        btnpv1Clicked.Text = evaluatedMoves.Count > 0 ? evaluatedMoves[0].PV[0] : "-";
+        btnpv2Clicked.Text = evaluatedMoves.Count > 1 ? evaluatedMoves[1].PV[0] : "-";
+        btnpv3Clicked.Text = evaluatedMoves.Count > 2 ? evaluatedMoves[2].PV[0] : "-";
     }
     private void OnbtnNormalBackClicked(object sender, EventArgs e)
     {
@@ -777,12 +777,12 @@ public partial class SecondPage : ContentPage
         real_put_number = historyIndex;
 
         // 現在の局面の評価済みの手のリストを取得
-        var legalMoves = loadedGame.Positions[historyIndex].Moves
+        var evaluatedMoves = loadedGame.Positions[historyIndex].Moves
             .Where(m => m.Score != 999 && m.PV != null && m.PV.Count > 0)
             .ToList();
 
         // 指定したPV番号がなければPV再生なし
-        if (legalMoves.Count <= pvNo)
+        if (evaluatedMoves.Count <= pvNo)
         {
             pv_show = false;
             btnNormalBackClicked.IsEnabled = false;
@@ -791,7 +791,7 @@ public partial class SecondPage : ContentPage
             return;
         }
 
-        var pvMoves = legalMoves[pvNo].PV;
+        var pvMoves = evaluatedMoves[pvNo].PV;
 
         // ★ PV局面・PV手順を作り直す（押すたびに必ず新規作成）
         currentPvMoves.Clear();
@@ -1010,17 +1010,17 @@ public partial class SecondPage : ContentPage
         if (boardSize <= 0)
             return false;
 
-        // The board is drawn with a border. cellSize2 is a fixed fraction of the side and margin
-        // is the width of one square. Example: boardSize 280 gives cellSize2 16, margin (280-32)/8
+        // The board is drawn with a border. border is a fixed fraction of the side and mag is
+        // the width of one square. Example: boardSize 280 gives border 16, mag (280-32)/8
         // = 31 and offset 280-(16+248) = 16, so squares span pixels 16 to 264.
-        float cellSize2 = boardSize / 140f * 8f;
-        float margin = (boardSize - cellSize2 * 2) / 8f;
-        float offsetPix = boardSize - (cellSize2 + margin * 8);
+        float border = boardSize / 140f * 8f;
+        float mag = (boardSize - border * 2) / 8f;
+        float offset = boardSize - (border + mag * 8);
 
         // Casting truncates toward zero, so a touch just left of or above the border (between -1
         // and 0 squares) still maps to square 0.
-        int sqX = (int)((p.X - offsetPix) / margin);
-        int sqY = (int)((p.Y - offsetPix) / margin);
+        int sqX = (int)((p.X - offset) / mag);
+        int sqY = (int)((p.Y - offset) / mag);
         if (sqX < 0 || sqX >= 8 || sqY < 0 || sqY >= 8)
             return false;
 
@@ -1047,8 +1047,7 @@ public partial class SecondPage : ContentPage
             _board = new Engine.Board(_board.Black, _board.White, !_board.BlackToMove);
         // Moves are stored as a file letter plus a 1-based rank, for example x=2, y=4 gives "c5".
         // This is the same two-character form that Kifu and PV use.
-        string kifu = $"{(char)('a' + sqX)}{sqY + 1}";
-        realKifuMoves.Add(kifu);
+        realKifuMoves.Add($"{(char)('a' + sqX)}{sqY + 1}");
         UpdateCellsFromBoard();
 
         // ★ ここで局面を追加
@@ -1088,8 +1087,7 @@ public partial class SecondPage : ContentPage
         }
 
         // The side to move is the one ReadJson registered for the position on screen.
-        bool blackTurn = _board.BlackToMove;
         // 3番目の引数は「黒番ですか？」
-        return new Engine.Board(black, white, blackTurn);
+        return new Engine.Board(black, white, _board.BlackToMove);
     }
 }
