@@ -43,12 +43,10 @@ namespace OthelloDataAnalyzer
         {
             try
             {
-                var result = await FilePicker.PickAsync(new PickOptions
+                return await FilePicker.PickAsync(new PickOptions
                 {
                     PickerTitle = "JSONファイルを選択してください"
                 });
-
-                return result;
             }
             catch (Exception)
             {
@@ -92,9 +90,9 @@ namespace OthelloDataAnalyzer
 
             var fullPath = files.First(f => Path.GetFileName(f) == selected);
 
-            var galleryPage = new SecondPage(fullPath, false);
-            NavigationPage.SetHasNavigationBar(galleryPage, false);
-            await Navigation.PushAsync(galleryPage);
+            var secondPage = new SecondPage(fullPath, false);
+            NavigationPage.SetHasNavigationBar(secondPage, false);
+            await Navigation.PushAsync(secondPage);
         }
 
         private async void DeleteSaveFilesButtonClicked(object sender, EventArgs e)

@@ -42,9 +42,9 @@ namespace OthelloDataAnalyzer.Platforms.Android
 			{
 				// Any result other than OK with a data Uri completes with null rather than leaving
 				// the task pending.
-				if (resultCode == (int)Result.Ok && data is Intent intentResult && intentResult?.Data != null)
+				if (resultCode == (int)Result.Ok && data is Intent intentResult && intentResult.Data != null)
 				{
-					_tcs?.TrySetResult(((Intent)data).Data);
+					_tcs?.TrySetResult(intentResult.Data);
 				}
 				else
 				{
