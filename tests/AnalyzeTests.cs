@@ -4,7 +4,7 @@ using OthelloDataAnalyzer.Engine;
 
 namespace Tests;
 
-/// <summary>Job 12: a move list analysed through the Edax stand-in.</summary>
+/// <summary>A move list analysed through the Edax stand-in.</summary>
 public class AnalyzeTests
 {
     sealed class Reports : IProgress<string>

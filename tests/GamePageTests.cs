@@ -6,7 +6,7 @@ using OthelloDataAnalyzer.Engine.Data;
 
 namespace Tests;
 
-/// <summary>Jobs 4, 5, 6, 7, 10 and 11: the game page on the game f5 d6 c3 d3 c4.</summary>
+/// <summary>The game page on the game f5 d6 c3 d3 c4.</summary>
 public class GamePageTests
 {
     /// <summary>Touches the centre of a square as the board view draws it (squares 46 wide from 20).</summary>

@@ -4,7 +4,7 @@ using OthelloDataAnalyzer.Platforms.Android;
 
 namespace Tests;
 
-/// <summary>Jobs 1, 2, 3, 8, 9 and 13: the main menu and the save-file picker.</summary>
+/// <summary>The main menu and the save-file picker.</summary>
 public class MenuTests
 {
     [Fact]

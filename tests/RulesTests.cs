@@ -2,7 +2,7 @@ using OthelloDataAnalyzer.Engine;
 
 namespace Tests;
 
-/// <summary>Job 14: the board rules that stepping, PVs and own play rest on.</summary>
+/// <summary>The board rules that stepping, PVs and own play rest on.</summary>
 public class RulesTests
 {
     static ulong Bit(string square) => BitBoardUtils.XYToBit(square[0] - 'a', square[1] - '1');
